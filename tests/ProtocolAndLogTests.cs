@@ -14,20 +14,22 @@ namespace NTDepthMapBridge.Tests
         {
             MemoryStream stream = new MemoryStream();
             BinaryWriter writer = new BinaryWriter(stream);
-            writer.Write(0x12345678);
-            writer.Write(Nt8BridgeProtocol.Version);
-            writer.Write(Nt8BridgeProtocol.MessageRawEvent);
-            writer.Write(Nt8BridgeProtocol.RawEventPayloadBytes);
-            writer.Write(Nt8BridgeProtocol.Magic);
-            writer.Write((ushort)2);
-            writer.Write(Nt8BridgeProtocol.MessageRawEvent);
-            writer.Write(Nt8BridgeProtocol.RawEventPayloadBytes);
+            WriteHeader(writer, 0x12345678, Nt8BridgeProtocol.Version, Nt8BridgeProtocol.MessageRawEvent, Nt8BridgeProtocol.RawEventPayloadBytes);
+            WriteHeader(writer, Nt8BridgeProtocol.Magic, 2, Nt8BridgeProtocol.MessageRawEvent, Nt8BridgeProtocol.RawEventPayloadBytes);
             stream.Position = 0;
             BinaryReader reader = new BinaryReader(stream);
             ushort type;
             int bytes;
             Assert.False(Nt8BridgeProtocol.ReadHeader(reader, out type, out bytes));
             Assert.False(Nt8BridgeProtocol.ReadHeader(reader, out type, out bytes));
+        }
+
+        private static void WriteHeader(BinaryWriter writer, int magic, ushort version, ushort type, int payloadBytes)
+        {
+            writer.Write(magic);
+            writer.Write(version);
+            writer.Write(type);
+            writer.Write(payloadBytes);
         }
 
         [Fact]
@@ -40,10 +42,7 @@ namespace NTDepthMapBridge.Tests
             stream.Position = 8;
             writer.Write(Nt8BridgeProtocol.RawEventPayloadBytes + 5);
             stream.Position = stream.Length;
-            writer.Write(Nt8BridgeProtocol.Magic);
-            writer.Write(Nt8BridgeProtocol.Version);
-            writer.Write((ushort)99);
-            writer.Write(3);
+            WriteHeader(writer, Nt8BridgeProtocol.Magic, Nt8BridgeProtocol.Version, 99, 3);
             writer.Write(new byte[3]);
             Nt8BridgeProtocol.WriteInstrument(writer, "MNQ 12-25", 0.5);
             stream.Position = 0;
