@@ -23,6 +23,7 @@ namespace NTDepthMapBridge.Example
             Application app = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
             Instrument instrument = Instrument.Define("MNQ 12-26", 0.25);
             new NTDepthMapAddOn();
+            ControlCenter controlCenter = new ControlCenter();
             new NTWindow { Caption = "Chart - MNQ 12-26", Width = 400, Height = 250 }.Show();
 
             Random random = new Random();
@@ -43,7 +44,7 @@ namespace NTDepthMapBridge.Example
                 instrument.MarketData.Raise(new MarketDataEventArgs { MarketDataType = MarketDataType.Last, Price = random.Next(2) == 0 ? bid : ask, Volume = random.Next(1, 5), Time = now });
             };
             timer.Start();
-            app.Run(new ControlCenter());
+            app.Run(controlCenter);
         }
     }
 }
