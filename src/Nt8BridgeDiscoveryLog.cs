@@ -96,12 +96,11 @@ namespace NinjaTrader.NinjaScript.AddOns
         {
             lock (Sync)
             {
-                // The first line written after load only starts the session: it writes the header,
-                // and that text itself is dropped.
+                // The first line written after load also starts the session: it writes the header
+                // before that text.
                 if (!reset)
                     Reset();
-                else
-                    WriteLineLocked(text);
+                WriteLineLocked(text);
             }
         }
 

@@ -35,6 +35,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         private Thread worker;
         private volatile bool running;
         private volatile bool connected;
+        private volatile bool instrumentChanged;
         private int queued;
         private string instrument = string.Empty;
         private double tickSize = 0.25;
@@ -51,8 +52,8 @@ namespace NinjaTrader.NinjaScript.AddOns
                 if (running)
                 {
                     // If the worker is already running, it is woken so it can pick up the new
-                    // instrument. A client that is already connected keeps the header it was sent
-                    // at connect time.
+                    // instrument and send its header to a client that is already connected.
+                    instrumentChanged = true;
                     signal.Set();
                     return;
                 }
@@ -132,6 +133,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                             {
                                 currentInstrument = instrument;
                                 currentTick = tickSize;
+                                instrumentChanged = false;
                             }
                             // The instrument header is always the first frame on a new connection,
                             // so the reader learns the tick size before any tick-valued events
@@ -143,6 +145,17 @@ namespace NinjaTrader.NinjaScript.AddOns
                             writer.Flush();
                             while (running && pipe.IsConnected)
                             {
+                                if (instrumentChanged)
+                                {
+                                    lock (sync)
+                                    {
+                                        currentInstrument = instrument;
+                                        currentTick = tickSize;
+                                        instrumentChanged = false;
+                                    }
+                                    Nt8BridgeProtocol.WriteInstrument(writer, currentInstrument, currentTick);
+                                    writer.Flush();
+                                }
                                 RawEventRecord record;
                                 if (queue.TryDequeue(out record))
                                 {

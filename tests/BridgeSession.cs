@@ -40,15 +40,23 @@ namespace NTDepthMapBridge.Tests
             client = new NamedPipeClientStream(".", Nt8BridgeProtocol.PipeName, PipeDirection.In);
             client.Connect(5000);
             reader = new BinaryReader(client);
-            InstrumentName = Timed(() =>
+            Tuple<string, double> frame = InstrumentFrame(reader);
+            InstrumentName = frame.Item1;
+            TickSize = frame.Item2;
+        }
+
+        internal static Tuple<string, double> InstrumentFrame(BinaryReader reader)
+        {
+            return Timed(() =>
             {
                 ushort type;
                 int bytes;
                 string name;
+                double tick;
                 Assert.True(Nt8BridgeProtocol.ReadHeader(reader, out type, out bytes));
                 Assert.Equal(Nt8BridgeProtocol.MessageInstrument, type);
-                Assert.True(Nt8BridgeProtocol.ReadInstrument(reader, bytes, out name, out TickSize));
-                return name;
+                Assert.True(Nt8BridgeProtocol.ReadInstrument(reader, bytes, out name, out tick));
+                return Tuple.Create(name, tick);
             });
         }
 

@@ -1,6 +1,8 @@
 #region Using declarations
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.IO.Pipes;
 using NinjaTrader.Cbi;
 using NinjaTrader.Data;
 using NinjaTrader.NinjaScript.AddOns;
@@ -184,6 +186,21 @@ namespace NTDepthMapBridge.Tests
                 session.Connect();
                 Data(mnq, MarketDataType.Bid, 101, 1);
                 Assert.Equal(404, session.Next().BidTicks);
+            }
+        }
+
+        [Fact]
+        public void ARestartWhileAClientIsConnectedSendsTheNewInstrumentFrame()
+        {
+            using (Nt8BridgePublisher publisher = new Nt8BridgePublisher())
+            using (NamedPipeClientStream client = new NamedPipeClientStream(".", Nt8BridgeProtocol.PipeName, PipeDirection.In))
+            {
+                publisher.Start("MNQ 12-25", 0.25);
+                client.Connect(5000);
+                BinaryReader reader = new BinaryReader(client);
+                Assert.Equal(Tuple.Create("MNQ 12-25", 0.25), InstrumentFrame(reader));
+                publisher.Start("MES 12-25", 0.5);
+                Assert.Equal(Tuple.Create("MES 12-25", 0.5), InstrumentFrame(reader));
             }
         }
     }
