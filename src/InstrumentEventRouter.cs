@@ -153,7 +153,7 @@ namespace NinjaTrader.NinjaScript.AddOns
             RawEventRecord raw = new RawEventRecord
             {
                 Kind = RawEventKind.Depth,
-                Side = e.MarketDataType == MarketDataType.Bid ? (byte)0 : (byte)1,
+                Side = e.MarketDataType == MarketDataType.Bid ? (byte)NtDepthSide.Bid : (byte)NtDepthSide.Ask,
                 Operation = (byte)OperationCode(e.Operation, e.IsReset),
                 PriceTicks = PriceTicks(e.Price),
                 Size = (int)Math.Max(0, e.Volume),

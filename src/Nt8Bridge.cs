@@ -319,11 +319,10 @@ namespace NinjaTrader.NinjaScript.AddOns
             SideEnvelope value = sides[Index(side)];
             if (!value.Valid || !value.HasBest || priceTicks <= 0)
                 return DepthRemovalSemantics.UnknownOutOfRange;
-            // Side 0 is the bid. A bid removal priced above the best bid lies outside the tracked
-            // book.
-            if (side == 0 && priceTicks > value.BestPriceTicks)
+            // A bid removal priced above the best bid lies outside the tracked book.
+            if (side == (byte)NtDepthSide.Bid && priceTicks > value.BestPriceTicks)
                 return DepthRemovalSemantics.UnknownOutOfRange;
-            if (side != 0 && priceTicks < value.BestPriceTicks)
+            if (side != (byte)NtDepthSide.Bid && priceTicks < value.BestPriceTicks)
                 return DepthRemovalSemantics.UnknownOutOfRange;
             // With three or fewer observed positions there is too little depth to tell an in-book
             // removal from one at the edge.
@@ -339,7 +338,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 
         private static int Index(byte side)
         {
-            return side == 0 ? 0 : 1;
+            return side == (byte)NtDepthSide.Bid ? 0 : 1;
         }
     }
 }
