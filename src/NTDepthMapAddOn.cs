@@ -18,7 +18,7 @@ namespace NinjaTrader.NinjaScript.AddOns
         {
             // Runs on the UI thread because WPF windows may only be created and touched there; a
             // call from another thread is queued, not run inline.
-            DispatcherInvoke(new Action(() =>
+            DispatcherInvoke(() =>
             {
                 // At most one bridge window exists; a second request restores and activates the
                 // existing one instead of opening another.
@@ -32,7 +32,7 @@ namespace NinjaTrader.NinjaScript.AddOns
                 if (window.WindowState == WindowState.Minimized)
                     window.WindowState = WindowState.Normal;
                 window.Activate();
-            }));
+            });
         }
 
         private static void OnClosed(object sender, EventArgs e)
